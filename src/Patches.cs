@@ -497,6 +497,7 @@ namespace Logistics2D
                 var arr = _trucksField(view);
                 var game = _gameField(view);
                 if (arr == null || game == null) return;
+                Rebind(view, game);   // bind before taking over, so the first 2D frame keeps the trip
                 for (int i = 0; i < arr.Count; i++)
                 {
                     var t = arr[i];
