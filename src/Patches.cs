@@ -378,12 +378,11 @@ namespace Logistics2D
                 if (MatsNeeded(view, out needAmount, out demand) &&
                     StartTrip(view, game, LogisticsKind.Materials, needAmount, out var matsFuelStarved))
                 {
-                    // This penalty is overwritten by the next line, which resets nextMats
-                    // outright; only the nextTruck increment survives.
-                    if (matsFuelStarved) { nextTruck += 15f; nextMats += 15f; }
                     // Higher demand shortens the wait: demand 0 gives 70–76 s, demand 1 gives
                     // 16–22 s, demand 0.5 gives 43–49 s.
                     nextMats = Mathf.Lerp(70f, 16f, demand) + GD.Randf() * 6f;
+                    // The fuel penalty is added after the reset so that it delays both timers.
+                    if (matsFuelStarved) { nextTruck += 15f; nextMats += 15f; }
                     Log.Write($"2D 发车[建材] x{needAmount} demand={demand:F2} next<={Shown(nextMats, 8f):F1}s");
                 }
                 else nextMats = 6f;   // 材料充足或没车可派：不空转
@@ -394,9 +393,9 @@ namespace Logistics2D
                 bool fuelStarved;
                 if (StartTrip(view, game, kind, amount, out fuelStarved))
                 {
-                    if (fuelStarved) { nextTruck += 15f; nextMats += 15f; }
                     // Same scheme for other cargo: demand 0 gives 60–68 s, demand 1 gives 12–20 s.
                     nextTruck = Mathf.Lerp(60f, 12f, dd) + GD.Randf() * 8f;
+                    if (fuelStarved) { nextTruck += 15f; nextMats += 15f; }
                     Log.Write($"2D 发车[{LogisticsMeta.Name(kind)}] x{amount} demand={dd:F2} next<={Shown(nextTruck, 5f):F1}s");
                 }
             }
