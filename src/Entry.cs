@@ -30,7 +30,7 @@ namespace Logistics2D
             catch (Exception ex) { Log.Write("FAILED: " + ex); }
         }
 
-        public void OnUnload() { try { Patches.Shutdown(); } catch { } Log.Write("OnUnload"); }
+        public void OnUnload() { try { Patches.Shutdown(); } catch (Exception ex) { Log.Write("FAILED: " + ex); } Log.Write("OnUnload"); }
     }
 
     internal static class Hook

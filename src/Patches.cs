@@ -153,7 +153,7 @@ namespace Logistics2D
         {
             // Unpatching only this Harmony id leaves other add-ons' patches on the same methods in
             // place.
-            try { _harmony?.UnpatchAll(HarmonyId); } catch { }
+            try { _harmony?.UnpatchAll(HarmonyId); } catch (Exception e) { Log.Write("FAILED: UnpatchAll: " + e.Message); }
             _harmony = null;
             _ready = false;
             _trip = null;
