@@ -58,11 +58,11 @@ namespace Logistics2D
         /// With no root set, for example before OnLoad or with a null context, the log goes to the
         /// temp folder.
         /// </summary>
-        private static string PathFile => Path.Combine(string.IsNullOrEmpty(Root) ? Path.GetTempPath() : Root, "logistics2d.txt");
+        private static string LogFile => Path.Combine(string.IsNullOrEmpty(Root) ? Path.GetTempPath() : Root, "logistics2d.txt");
         public static void Write(string line)
         {
             // Logging failures are swallowed so that writing the log can never break the game.
-            try { lock (Gate) File.AppendAllText(PathFile, DateTime.Now.ToString("HH:mm:ss.fff") + " " + line + Environment.NewLine, System.Text.Encoding.UTF8); } catch { }
+            try { lock (Gate) File.AppendAllText(LogFile, DateTime.Now.ToString("HH:mm:ss.fff") + " " + line + Environment.NewLine, System.Text.Encoding.UTF8); } catch { }
         }
 
         public static void Once(string key, Exception ex)

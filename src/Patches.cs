@@ -79,7 +79,7 @@ namespace Logistics2D
 
         private static Site3DView _boundView;
         private static GameState _boundGame;
-        private static bool _firstTick;       // 首次接管时打一行快照
+        private static bool _firstTickLogged;       // 首次接管时打一行快照
 
         public static void Apply()
         {
@@ -254,11 +254,11 @@ namespace Logistics2D
                 // In 2D mode the in-flight cargo lives in _trip rather than in _gateTrucks, so
                 // capturing here would duplicate it; the trip survives the rebuild on its own.
                 if (!__instance.Active) return;   // 2D 自管的 Trip 不在 _gateTrucks 里，重建后由 2D Tick 续接
-                var arr = _trucksField(__instance);
-                if (arr == null) return;
-                for (int i = 0; i < arr.Count; i++)
+                var trucks = _trucksField(__instance);
+                if (trucks == null) return;
+                for (int i = 0; i < trucks.Count; i++)
                 {
-                    var t = arr[i];
+                    var t = trucks[i];
                     if (t == null || !GodotObject.IsInstanceValid(t)) continue;
                     if (!t.IsOnTrip || string.IsNullOrEmpty(t.CargoKey) || t.CargoAmount <= 0) continue;
                     if (_deliveredField(t)) continue;                       // 已到货入库，无需续运
@@ -319,10 +319,10 @@ namespace Logistics2D
             bool allowed = false;
             try { allowed = _cycleAllowed(view); }
             catch (Exception e) { Log.Once("gate", e); }
-            if (!_firstTick)
+            if (!_firstTickLogged)
             {
-                _firstTick = true;
-                try { var ar0 = _trucksField(view); Log.Write($"[2D] 首次接管：gateOk={allowed} 轮询计时 truckT={_truckTimerField(view):F1}s matsT={_matsTimerField(view):F1}s 真车={(ar0 == null ? 0 : ar0.Count)} 物流={game.LogisticsSummary()}"); } catch { }
+                _firstTickLogged = true;
+                try { var trucks = _trucksField(view); Log.Write($"[2D] 首次接管：gateOk={allowed} 轮询计时 truckT={_truckTimerField(view):F1}s matsT={_matsTimerField(view):F1}s 真车={(trucks == null ? 0 : trucks.Count)} 物流={game.LogisticsSummary()}"); } catch { }
             }
 
             if (_trip != null)
@@ -359,18 +359,18 @@ namespace Logistics2D
             //   ② 否则建材计时到点 -> 建材车；
             //   ③ 否则按缺口优先级派一车。
             // 在途车只发一辆。
-            LogisticsKind skind = default; int samount = 0;
+            LogisticsKind orderKind = default; int orderAmount = 0;
             // The supply order is only committed after StartTrip succeeds, so an order with a zero
             // amount stays peeked and is not consumed.
-            if (game.TryPeekSupplyOrder(ref skind, ref samount) && StartTrip(view, game, skind, samount, out var orderFuelStarved))
+            if (game.TryPeekSupplyOrder(ref orderKind, ref orderAmount) && StartTrip(view, game, orderKind, orderAmount, out var orderFuelStarved))
             {
-                game.CommitSupplyOrder(skind, samount);
-                game.NotifyLogistics($"采购的{LogisticsMeta.Name(skind)} {samount} 已装车，正在送往大门。");
+                game.CommitSupplyOrder(orderKind, orderAmount);
+                game.NotifyLogistics($"采购的{LogisticsMeta.Name(orderKind)} {orderAmount} 已装车，正在送往大门。");
                 // The fuel penalty is added before the floor, so after a fuel-starved order the
                 // truck timer is at least 6 s and usually more.
                 if (orderFuelStarved) { nextTruck += 15f; nextMats += 15f; }
                 if (nextTruck < 6f) nextTruck = 6f;
-                Log.Write($"2D 发车[采购] {LogisticsMeta.Name(skind)} x{samount} eta={_trip.ToDeliver:F1}s");
+                Log.Write($"2D 发车[采购] {LogisticsMeta.Name(orderKind)} x{orderAmount} eta={_trip.ToDeliver:F1}s");
             }
             else if (nextMats <= 0f)
             {
@@ -389,14 +389,14 @@ namespace Logistics2D
             }
             else if (nextTruck <= 0f)
             {
-                float dd = Demand(view, out var kind, out var amount);
+                float demand = Demand(view, out var kind, out var amount);
                 bool fuelStarved;
                 if (StartTrip(view, game, kind, amount, out fuelStarved))
                 {
                     // Same scheme for other cargo: demand 0 gives 60–68 s, demand 1 gives 12–20 s.
-                    nextTruck = Mathf.Lerp(60f, 12f, dd) + GD.Randf() * 8f;
+                    nextTruck = Mathf.Lerp(60f, 12f, demand) + GD.Randf() * 8f;
                     if (fuelStarved) { nextTruck += 15f; nextMats += 15f; }
-                    Log.Write($"2D 发车[{LogisticsMeta.Name(kind)}] x{amount} demand={dd:F2} next<={Shown(nextTruck, 5f):F1}s");
+                    Log.Write($"2D 发车[{LogisticsMeta.Name(kind)}] x{amount} demand={demand:F2} next<={Shown(nextTruck, 5f):F1}s");
                 }
             }
 
@@ -427,10 +427,10 @@ namespace Logistics2D
             _statusClock = 0f;
             try
             {
-                var arr = _trucksField(view);
+                var trucks = _trucksField(view);
                 Log.Write($"[2D] allowed={allowed} truckT={_truckTimerField(view):F1} " +
                           $"matsT={_matsTimerField(view):F1} trip={(_trip != null ? $"{LogisticsMeta.Name(_trip.Kind)}x{_trip.Amount} 到货{_trip.ToDeliver:F1}s" : "-")} " +
-                          $"trucks={(arr == null ? 0 : arr.Count)}");
+                          $"trucks={(trucks == null ? 0 : trucks.Count)}");
             }
             catch { }
         }
@@ -470,10 +470,10 @@ namespace Logistics2D
         {
             try
             {
-                var arr = _trucksField(view);
-                if (arr != null && arr.Count > 0)
+                var trucks = _trucksField(view);
+                if (trucks != null && trucks.Count > 0)
                 {
-                    var t = arr[0];
+                    var t = trucks[0];
                     if (t != null && GodotObject.IsInstanceValid(t) && _speedField != null)
                     {
                         float sp = _speedField(t);
@@ -493,13 +493,13 @@ namespace Logistics2D
         {
             try
             {
-                var arr = _trucksField(view);
+                var trucks = _trucksField(view);
                 var game = _gameField(view);
-                if (arr == null || game == null) return;
+                if (trucks == null || game == null) return;
                 Rebind(view, game);   // bind before taking over, so the first 2D frame keeps the trip
-                for (int i = 0; i < arr.Count; i++)
+                for (int i = 0; i < trucks.Count; i++)
                 {
-                    var t = arr[i];
+                    var t = trucks[i];
                     if (t == null || !GodotObject.IsInstanceValid(t)) continue;
                     if (!t.IsOnTrip || string.IsNullOrEmpty(t.CargoKey) || t.CargoAmount <= 0) continue;
                     if (_deliveredField(t)) continue;
@@ -547,11 +547,11 @@ namespace Logistics2D
         {
             try
             {
-                var arr = _trucksField(view);
-                if (arr == null) return false;
-                for (int i = 0; i < arr.Count; i++)
+                var trucks = _trucksField(view);
+                if (trucks == null) return false;
+                for (int i = 0; i < trucks.Count; i++)
                 {
-                    var t = arr[i];
+                    var t = trucks[i];
                     if (t == null || !GodotObject.IsInstanceValid(t)) continue;
                     // Only a truck waiting for dispatch is reused; the first one found takes the
                     // whole load.
@@ -580,11 +580,11 @@ namespace Logistics2D
             try
             {
                 if (amount <= 0) return;
-                int deliver = game.DeliverLogistics(kind, amount, out int room);
+                int delivered = game.DeliverLogistics(kind, amount, out int room);
                 // The warehouse may take less than the load; any amount over capacity is reported
                 // and not retried.
-                if (deliver < amount) game.NotifyLogistics($"{LogisticsMeta.Name(kind)}只卸下 {deliver}/{amount}，仓库容量不足。");
-                Log.Write($"{tag}: {LogisticsMeta.Name(kind)} x{deliver}/{amount} room={room}");
+                if (delivered < amount) game.NotifyLogistics($"{LogisticsMeta.Name(kind)}只卸下 {delivered}/{amount}，仓库容量不足。");
+                Log.Write($"{tag}: {LogisticsMeta.Name(kind)} x{delivered}/{amount} room={room}");
             }
             catch (Exception e) { Log.Once("deliver", e); }
         }
@@ -671,11 +671,11 @@ namespace Logistics2D
 
                 // 正在跑的真实运输车：世界坐标 -> 2D 场景坐标（×32）
                 GateTruck3D truck = null;
-                var arr = _trucksField(view);
-                if (arr != null)
-                    for (int i = 0; i < arr.Count; i++)
+                var trucks = _trucksField(view);
+                if (trucks != null)
+                    for (int i = 0; i < trucks.Count; i++)
                     {
-                        var t = arr[i];
+                        var t = trucks[i];
                         if (t == null || !GodotObject.IsInstanceValid(t)) continue;
                         if (!t.IsOnTrip || t.CargoAmount <= 0) continue;
                         // A live native truck on a trip is drawn in preference to the trip, and
@@ -688,10 +688,10 @@ namespace Logistics2D
 
                 if (truck != null)
                 {
-                    var wpos = truck.GlobalPosition;
+                    var worldPos = truck.GlobalPosition;
                     // World X/Z are scaled by 32 to map pixels, the same scale TryGateRoute uses
                     // for its route points.
-                    DrawTruckMarker(__instance, new Vector2(wpos.X * 32f, wpos.Z * 32f), KindOf(truck.CargoKey),
+                    DrawTruckMarker(__instance, new Vector2(worldPos.X * 32f, worldPos.Z * 32f), KindOf(truck.CargoKey),
                         truck.CargoAmount, PhaseOf(truck) >= 3, truck.Paused || !allowed);
                     return;
                 }
@@ -737,21 +737,21 @@ namespace Logistics2D
             px = Vector2.Zero; unloading = false;
             if (!TryGateRoute(game, out var outside, out var gate, out var inside)) return false;
 
-            var tr = _trip;
+            var trip = _trip;
             // 到货前：场外开向门 → 门口停留 → 穿门到工位；到货后：工位开去场外。
-            if (!tr.Delivered)
+            if (!trip.Delivered)
             {
-                float elapsed = tr.Elapsed;
+                float elapsed = trip.Elapsed;
                 // The 0.01 s floors on the divisors keep a zero-length leg from dividing by zero.
-                if (elapsed < tr.Approach) px = outside.Lerp(gate, Mathf.Clamp(elapsed / Mathf.Max(0.01f, tr.Approach), 0f, 1f));
-                else if (elapsed < tr.Approach + tr.Wait) px = gate;   // 洗车停留（2D 里停在门口待命）
-                else { px = gate.Lerp(inside, Mathf.Clamp((elapsed - tr.Approach - tr.Wait) / Mathf.Max(0.01f, tr.Cross), 0f, 1f)); unloading = true; }
+                if (elapsed < trip.Approach) px = outside.Lerp(gate, Mathf.Clamp(elapsed / Mathf.Max(0.01f, trip.Approach), 0f, 1f));
+                else if (elapsed < trip.Approach + trip.Wait) px = gate;   // 洗车停留（2D 里停在门口待命）
+                else { px = gate.Lerp(inside, Mathf.Clamp((elapsed - trip.Approach - trip.Wait) / Mathf.Max(0.01f, trip.Cross), 0f, 1f)); unloading = true; }
             }
             else
             {
                 // After delivery the marker moves from the work position toward the outside as
                 // ToFree runs down; with Leave 3.1 s and ToFree 1.55 s it is halfway out.
-                float leftFrac = 1f - Mathf.Clamp(tr.ToFree / Mathf.Max(0.01f, tr.Leave), 0f, 1f);
+                float leftFrac = 1f - Mathf.Clamp(trip.ToFree / Mathf.Max(0.01f, trip.Leave), 0f, 1f);
                 px = inside.Lerp(outside, leftFrac);
             }
             return true;
@@ -772,25 +772,25 @@ namespace Logistics2D
                 if (b.DefId == "gate") gateB = b;
             }
             if (gateB == null) return false;
-            Vector2 G = new Vector2(gateB.X + gateB.W * 0.5f, gateB.Y + gateB.H * 0.5f);
+            Vector2 gateCenter = new Vector2(gateB.X + gateB.W * 0.5f, gateB.Y + gateB.H * 0.5f);
             // With no completed floor-0 buildings the fallback centroid (24, 18) is used, though
             // the gate itself must be complete for the route to exist.
             Vector2 centroid = n > 0 ? new Vector2(sx / n, sy / n) : new Vector2(24f, 18f);
-            var dirV = G - centroid;
+            var dirV = gateCenter - centroid;
             if (dirV.LengthSquared() < 0.01f) dirV = new Vector2(0f, 1f);   // 门在建群正中央：退化成 +Z
             var dir = dirV.Normalized();
 
             // 门矩形 AABB；从矩形中心沿 dir 打到边界
-            float bl = gateB.X, bR = gateB.X + gateB.W, bt = gateB.Y, bb = gateB.Y + gateB.H;
+            float left = gateB.X, right = gateB.X + gateB.W, top = gateB.Y, bottom = gateB.Y + gateB.H;
             float tExit = float.MaxValue;
             // Ray-box exit: the smaller of the X and Y slab distances from the gate centre along
             // dir is where the ray leaves the gate rectangle.
-            if (Mathf.Abs(dir.X) > 1e-4f) tExit = Mathf.Min(tExit, ((dir.X > 0f ? bR : bl) - G.X) / dir.X);
-            if (Mathf.Abs(dir.Y) > 1e-4f) tExit = Mathf.Min(tExit, ((dir.Y > 0f ? bb : bt) - G.Y) / dir.Y);
+            if (Mathf.Abs(dir.X) > 1e-4f) tExit = Mathf.Min(tExit, ((dir.X > 0f ? right : left) - gateCenter.X) / dir.X);
+            if (Mathf.Abs(dir.Y) > 1e-4f) tExit = Mathf.Min(tExit, ((dir.Y > 0f ? bottom : top) - gateCenter.Y) / dir.Y);
             // If neither axis gives a usable distance, half the shorter side of the gate is used
             // as the exit distance.
             if (tExit == float.MaxValue || tExit <= 0f) tExit = Mathf.Min(gateB.W, gateB.H) * 0.5f;
-            Vector2 onRing = G + dir * tExit;
+            Vector2 onRing = gateCenter + dir * tExit;
             // The outside point is 6 tiles beyond the gate edge, the gate point 0.45 tiles outside
             // it, and the inside point 0.9 tiles back in, all scaled by 32 to pixels.
             outside = (onRing + dir * 6f) * 32f;
@@ -827,13 +827,13 @@ namespace Logistics2D
             if (font != null && amount > 0)
             {
                 // The font size never drops below 8 however the theme scales it.
-                int fs = Math.Max(8, SiteTheme.ScaleFont(9));
+                int fontSize = Math.Max(8, SiteTheme.ScaleFont(9));
                 string label = LogisticsMeta.Short(kind) + amount;
                 var col = blocked ? new Color(0.72f, 0.72f, 0.74f, 0.95f) : tint.Lightened(0.3f);
-                // The label background width is an estimate of (fs − 2) px per character plus 6 px
-                // of padding, not a measured string width.
-                map.DrawRect(new Rect2(c + new Vector2(13f, -7f), new Vector2(6f + label.Length * (fs - 2), fs + 3f)), new Color(0f, 0f, 0f, 0.45f));
-                map.DrawString(font, c + new Vector2(15f, 5f), label, HorizontalAlignment.Left, fontSize: fs, modulate: col);
+                // The label background width is an estimate of (fontSize − 2) px per character plus
+                // 6 px of padding, not a measured string width.
+                map.DrawRect(new Rect2(c + new Vector2(13f, -7f), new Vector2(6f + label.Length * (fontSize - 2), fontSize + 3f)), new Color(0f, 0f, 0f, 0.45f));
+                map.DrawString(font, c + new Vector2(15f, 5f), label, HorizontalAlignment.Left, fontSize: fontSize, modulate: col);
             }
         }
     }
