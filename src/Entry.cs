@@ -1,7 +1,6 @@
 using SiteDirector.ModSDK;
 using System;
 using System.IO;
-using System.Reflection;
 using System.Runtime.Loader;
 
 namespace Logistics2D

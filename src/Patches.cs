@@ -102,7 +102,7 @@ namespace Logistics2D
 
             var cycle = AccessTools.Method(typeof(Site3DView), "GateCycleAllowed", Type.EmptyTypes);
             if (cycle == null) { Log.Write("ABORT: GateCycleAllowed 找不到"); return; }
-            _cycleAllowed = (Func<Site3DView, bool>)cycle.CreateDelegate(typeof(Func<Site3DView, bool>));
+            _cycleAllowed = cycle.CreateDelegate<Func<Site3DView, bool>>();
 
             _matsNeeded = AccessTools.Method(typeof(Site3DView), "MaterialsTripNeeded");
             _demand = AccessTools.Method(typeof(Site3DView), "TruckDemand");
@@ -374,8 +374,7 @@ namespace Logistics2D
             }
             else if (nextMats <= 0f)
             {
-                int needAmount; float demand;
-                if (MatsNeeded(view, out needAmount, out demand) &&
+                if (MatsNeeded(view, out var needAmount, out var demand) &&
                     StartTrip(view, game, LogisticsKind.Materials, needAmount, out var matsFuelStarved))
                 {
                     // Higher demand shortens the wait: demand 0 gives 70–76 s, demand 1 gives
@@ -390,8 +389,7 @@ namespace Logistics2D
             else if (nextTruck <= 0f)
             {
                 float demand = Demand(view, out var kind, out var amount);
-                bool fuelStarved;
-                if (StartTrip(view, game, kind, amount, out fuelStarved))
+                if (StartTrip(view, game, kind, amount, out var fuelStarved))
                 {
                     // Same scheme for other cargo: demand 0 gives 60–68 s, demand 1 gives 12–20 s.
                     nextTruck = Mathf.Lerp(60f, 12f, demand) + GD.Randf() * 8f;
@@ -600,7 +598,7 @@ namespace Logistics2D
                 // Reflection writes out parameters back into the args array, so they are read from
                 // it after Invoke.
                 amount = (int)args[0]; demand = (float)args[1];
-                return (r as bool?) == true;
+                return r is true;
             }
             catch (Exception e) { Log.Once("matsneeded", e); return false; }
         }
@@ -723,9 +721,7 @@ namespace Logistics2D
         {
             try
             {
-                var map = Main.Instance?.GetNodeOrNull<SiteMapView>("World/SiteMapView");
-                if (map == null) return;
-                map.QueueRedraw();
+                Main.Instance?.GetNodeOrNull<SiteMapView>("World/SiteMapView")?.QueueRedraw();
             }
             catch { }
         }
